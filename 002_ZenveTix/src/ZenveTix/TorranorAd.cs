@@ -7,7 +7,6 @@ using System.Windows.Media;
 using Microsoft.Phone.Shell;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Tasks;
-using System.Windows.Documents;
 using System.Windows.Threading;
 using System.IO;
 using System.IO.IsolatedStorage;
