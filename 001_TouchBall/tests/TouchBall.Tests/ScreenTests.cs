@@ -35,6 +35,12 @@ namespace TouchBall.Tests
             return phone.Screen();
         }
 
+        internal static string ChooseAndShow(Phone phone, string button)
+        {
+            Assert.Null(phone.Handle(button));
+            return phone.Screen();
+        }
+
         [Fact]
         public void HomeShowsLogoAndFourButtonsOnly()
         {
@@ -59,12 +65,6 @@ namespace TouchBall.Tests
             Assert.Equal(Home, Click(phone, "Back"));
             Click(phone, "Play");
             Assert.Contains("Score: 30 ", ChooseAndShow(phone, "Continue game"));
-        }
-
-        internal static string ChooseAndShow(Phone phone, string button)
-        {
-            Assert.Null(phone.Handle(button));
-            return phone.Screen();
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -53,7 +54,7 @@ namespace ZenveTix.Tests
             Assert.True(DisplayAd("app1", IaAdType.IaAdType_Banner, layoutRoot, 30, options));
 
             var hid = Convert.ToBase64String((byte[])DeviceExtendedProperties.GetValue("DeviceUniqueId"));
-            Assert.Matches("^" + Server + "clientRequestWVBannerOnly\\?aid=app1&v=2.0.1-WP-S-1.0.6&po=659&hid=" + hid.Replace("+", "\\+")
+            Assert.Matches("^" + Server + "clientRequestWVBannerOnly\\?aid=app1&v=2.0.1-WP-S-1.0.6&po=659&hid=" + Regex.Escape(hid)
                 + "&w=480&h=800&a=34&eid=user7&g=m&lg=45.7,4.8&k=puzzle,arcade&l=Lyon&mn=33600000000&t=\\d+$", Loaded(Banner).Single());
             Assert.Equal((480, 80, Visibility.Visible), (Banner.Width, Banner.Height, Banner.Visibility));
 
