@@ -48,9 +48,9 @@ namespace System.Windows.Controls
     {
         public List<RowDefinition> RowDefinitions { get; } = new List<RowDefinition>();
 
+        // With no layout here, nothing reads an element's row.
         public static void SetRow(FrameworkElement element, int value)
         {
-            element.GridRow = value;
         }
     }
 

@@ -39,8 +39,6 @@ namespace System.Windows
 
         public DependencyObject Parent { get; private set; }
 
-        internal int GridRow;
-
         public event RoutedEventHandler Loaded;
         public event RoutedEventHandler Unloaded;
 
