@@ -56,9 +56,13 @@ namespace Microsoft.Phone.Controls
         public event EventHandler<NavigatingEventArgs> Navigating;
         public event LoadCompletedEventHandler LoadCompleted;
 
-        // Loads the page and raises LoadCompleted.
+        // Raises Navigating; unless a handler cancels, loads the page and raises LoadCompleted.
         public void Navigate(Uri uri)
         {
+            var e = new NavigatingEventArgs(uri);
+            Navigating?.Invoke(this, e);
+            if (e.Cancel)
+                return;
             Source = uri;
             AdServer.Requests.Add((this, uri));
             session = Guid.NewGuid().ToString("N");
@@ -74,13 +78,10 @@ namespace Microsoft.Phone.Controls
             return args[0] == "GetIaCid();" ? cid : null;
         }
 
-        // Host side: the user clicks a link in the page; the page navigates there unless a handler cancels.
+        // Host side: the user clicks a link in the page.
         public void ClickLink(Uri uri)
         {
-            var e = new NavigatingEventArgs(uri);
-            Navigating?.Invoke(this, e);
-            if (!e.Cancel)
-                Navigate(uri);
+            Navigate(uri);
         }
     }
 

@@ -124,7 +124,7 @@ namespace ZenveTix
 
         private void webBrowser_Navigating(object sender, NavigatingEventArgs e)
         {
-            if (!e.Uri.ToString().Contains("clientRequest"))
+            if (!e.Uri.ToString().Contains("clientRequest") && !e.Uri.ToString().Contains("wvClickUpdate"))
             {
                 e.Cancel = true;
                 WebBrowserTask webBrowserTask = new WebBrowserTask();

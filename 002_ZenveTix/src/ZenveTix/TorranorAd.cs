@@ -425,7 +425,7 @@ namespace ZenveTix
 
         private void iaWebBrowser_Navigating(object sender, NavigatingEventArgs e)
         {
-            if (!e.Uri.ToString().Contains("clientRequest"))
+            if (!e.Uri.ToString().Contains("clientRequest") && !e.Uri.ToString().Contains("wvClickUpdate"))
             {
                 e.Cancel = true;
                 WebBrowserTask webBrowserTask = new WebBrowserTask();

@@ -184,6 +184,7 @@ namespace ZenveTix.Tests
                 var popup = (Popup)VisualTreeHelper.GetParent(panel);
                 browser.ClickLink(new Uri("http://wv.adserver.example/torranor-skip"));
                 Assert.False(popup.IsOpen);
+                Assert.StartsWith(Server + "wvClickUpdate?cn=app1&", Loaded(browser).Last());
             }
         }
     }
