@@ -299,9 +299,9 @@ namespace ZenveTix
                 {
                     if (optionalParams.TryGetValue(IaOptionalParams.Key_Age, out temp) && temp.Length > 0 && temp.Length < 4)
                     {
-                        double tgt;
-                        bool isAge = Double.TryParse(temp, out tgt);
-                        if (isAge && tgt % 1 == 0 && tgt > 0 && tgt < 120)
+                        double age;
+                        bool isAge = Double.TryParse(temp, out age);
+                        if (isAge && age % 1 == 0 && age > 0 && age < 120)
                         {
                             iaBaseRequest = iaBaseRequest + "&a=" + temp;
                         }
